@@ -121,7 +121,7 @@ namespace SimpleSetup
         {
             
             CurrentDownload = new WebClientEx();
-            Uri DownloadUri = new Uri("http://downloads.example/simpledownloader/SimpleDownloader.zip");
+            Uri DownloadUri = new Uri(Properties.Settings.Default.DownloadUrl);
             CurrentDownload.DownloadFileCompleted += CurrentDownload_DownloadFileCompleted;
             CurrentDownload.DownloadProgressChanged += CurrentDownload_DownloadProgressChanged;
             TempFile = System.IO.Path.GetTempFileName();
