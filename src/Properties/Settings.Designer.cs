@@ -15,7 +15,7 @@ namespace SimpleSetup.Properties {
         
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("http://downloads.example/simpledownloader/SimpleDownloader.zip")]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://downloads.example/simpledownloader/SimpleDownloader.zip")]
         public string DownloadUrl {
             get {
                 return ((string)(this["DownloadUrl"]));
