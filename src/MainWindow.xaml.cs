@@ -120,6 +120,8 @@ namespace SimpleSetup
         private void beginDownload()
         {
             
+            if (CurrentDownload != null && CurrentDownload.IsBusy)
+                return;
             CurrentDownload = new WebClientEx();
             Uri DownloadUri = new Uri(Properties.Settings.Default.DownloadUrl);
             CurrentDownload.DownloadFileCompleted += CurrentDownload_DownloadFileCompleted;
@@ -139,6 +141,12 @@ namespace SimpleSetup
         private void CurrentDownload_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
             installProgress.Visibility = Visibility.Hidden;
+            if (e.Error != null)
+            {
+                installText.Text += "\r\nDownload failed: " + e.Error.Message;
+                System.IO.File.Delete(TempFile);
+                return;
+            }
             installText.Text += "\r\nExtracting files...";
             TempDir = System.IO.Path.GetTempPath() + "\\SimpleDownloader";
             if (Directory.Exists(TempDir))
